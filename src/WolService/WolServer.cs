@@ -163,8 +163,8 @@ internal sealed class WolServer : BackgroundService
   {
     var data = new List<byte>();
     var buffer = new byte[256];
-    // The limit is checked once per read, not per byte. One read can add up to 256 bytes, and the
-    // loop ends once more than MaxRequestBytes are buffered.
+    // The limit is checked at the newline and once per read; the loop ends once more than
+    // MaxRequestBytes are buffered.
     while (data.Count <= MaxRequestBytes)
     {
       int read;
@@ -185,7 +185,7 @@ internal sealed class WolServer : BackgroundService
       for (var i = 0; i < read; i++)
       {
         if (buffer[i] == '\n')
-          return Encoding.ASCII.GetString(data.ToArray()).TrimEnd('\r');
+          return data.Count <= MaxRequestBytes ? Encoding.ASCII.GetString(data.ToArray()).TrimEnd('\r') : null;
         data.Add(buffer[i]);
       }
       // already complete? Not waiting for a final newline.

@@ -41,14 +41,13 @@ static class Helpers
   }
 
   // Starts the service as Program.cs joins it, on an ephemeral port of 127.0.0.1.
-  public static async Task<(WolServer Server, int Port, WolSender Sender)> StartServer(WolConfig config, FileLog log)
+  public static async Task<(WolServer Server, int Port)> StartServer(WolConfig config, FileLog log)
   {
     config.Listen = IPAddress.Loopback;
     config.Port = 0;
-    var sender = new WolSender(config, log);
-    var server = new WolServer(config, sender, log);
+    var server = new WolServer(config, new WolSender(config, log), log);
     await server.StartAsync(CancellationToken.None);
-    return (server, await server.Started, sender);
+    return (server, await server.Started);
   }
 
   public static async Task<string> Ask(int port, string request)

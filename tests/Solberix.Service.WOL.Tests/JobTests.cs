@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 using static Solberix.WolService.Tests.Helpers;
 
@@ -16,7 +14,7 @@ public class JobTests
     using var udp = PacketReceiver();
     var logs = TempDir();
     var config = WolConfig.Load(Config($"<wolpacket port=\"{PortOf(udp)}\" />"));
-    var (server, port, _) = await StartServer(config, new FileLog(config.Log, false, logs));
+    var (server, port) = await StartServer(config, new FileLog(config.Log, false, logs));
 
     Assert.Equal("OK", await Ask(port, "{WOL}{127.0.0.1}{" + Mac + "}\n"));
     var packet = Receive(udp);
@@ -52,7 +50,7 @@ public class JobTests
   {
     var dir = TempDir();
     var config = WolConfig.Load(Config($"<wolexe path=\"/bin/sh\" params=\"-c &quot;echo {{MAC}} {{IP}} &gt; {dir}/woken&quot;\" />"));
-    var (server, port, _) = await StartServer(config, new FileLog(false, false));
+    var (server, port) = await StartServer(config, new FileLog(false, false));
 
     Assert.Equal("OK", await Ask(port, "{WOL}{127.0.0.1}{" + Mac + "}\n"));
     Assert.Equal("00-11-22-33-44-55 127.0.0.1", File.ReadAllText(Path.Combine(dir, "woken")).Trim());
@@ -125,7 +123,7 @@ public class JobTests
   {
     using var udp = PacketReceiver();
     var config = WolConfig.Load(Config($"<wolpacket port=\"{PortOf(udp)}\" />"));
-    var (server, port, _) = await StartServer(config, new FileLog(false, false));
+    var (server, port) = await StartServer(config, new FileLog(false, false));
 
     var (code, output, _) = Run("test", "127.0.0.1:" + port, "127.0.0.1", "001122334488");
     Assert.Equal(0, code);

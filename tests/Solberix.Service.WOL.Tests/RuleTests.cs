@@ -179,7 +179,7 @@ public class ServerTests
   {
     var logs = TempDir();
     var config = WolConfig.Load(Config("<wolservice allow=\"10.0.0.0/8\" />"));
-    var (server, port, _) = await StartServer(config, new FileLog(true, false, logs));
+    var (server, port) = await StartServer(config, new FileLog(true, false, logs));
     Assert.Equal("ERROR not allowed", await Ask(port, ""));
 
     config.Allow.Clear();

@@ -192,7 +192,7 @@ internal sealed class WolServer : BackgroundService
       var candidate = Encoding.ASCII.GetString(data.ToArray()).Trim();
       string? ignored;
       if (WolProtocol.Parse(candidate, out ignored) != null &&
-          candidate.Count(c => c == '}') >= 3)
+          candidate.Count(c => c == '}') >= 2)
         return candidate;
     }
     return null;

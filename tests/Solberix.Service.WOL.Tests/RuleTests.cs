@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Solberix.Cloud.Server.Tools;
 using Xunit;
 using static Solberix.WolService.Tests.Helpers;
 
@@ -201,5 +202,55 @@ public class ServerTests
     }
     await server.StopAsync(CancellationToken.None);
     Assert.Contains("Request from 127.0.0.1: timeout", File.ReadAllText(Directory.GetFiles(logs).Single()));
+  }
+
+  [Fact]
+  public async Task ReadLine_TakesARequestWithoutNewlineOnceItIsComplete()
+  {
+    using var listener = new TcpListener(IPAddress.Loopback, 0);
+    listener.Start();
+    using var client = new TcpClient();
+    await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+    using var accepted = await listener.AcceptTcpClientAsync();
+    await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("{WOL}{" + Mac + "}"));
+    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+    Assert.Equal("{WOL}{" + Mac + "}", await WolServer.ReadLineAsync(accepted.GetStream(), timeout.Token));
+  }
+}
+
+// The listener of the earlier version in src/Cloud/Server/Tools.
+public class CloudListenerTests
+{
+  [Fact]
+  public void Listener_WaitsForABusyPortAndClosesEndedConnections()
+  {
+    var busy = new TcpListener(IPAddress.Loopback, 0);
+    busy.Start();
+    var port = ((IPEndPoint)busy.LocalEndpoint).Port;
+    var listener = new CloudListenerService.TCPListener(port);
+    Socket? accepted = null;
+    listener.NewSocketEvent += (sender, socket) => accepted = socket;
+    listener.SocketReceivedEvent += (sender, data) => data.SendLine("got " + data.ReadLine()!.Trim());
+    listener.Start();
+    try
+    {
+      Thread.Sleep(300);
+      busy.Stop();
+      using var client = new TcpClient();
+      for (var deadline = DateTime.UtcNow.AddSeconds(3); !client.Connected; Thread.Sleep(100))
+      {
+        try { client.Connect(IPAddress.Loopback, port); }
+        catch (SocketException) when (DateTime.UtcNow < deadline) { }
+      }
+      client.GetStream().Write(Encoding.ASCII.GetBytes("{WOL}{127.0.0.1}{" + Mac + "}\n"));
+      Assert.Equal("got {WOL}{127.0.0.1}{" + Mac + "}", new StreamReader(client.GetStream()).ReadLine());
+      client.Close();
+      for (var i = 0; i < 30 && !accepted!.SafeHandle.IsClosed; i++) Thread.Sleep(100);
+      Assert.True(accepted!.SafeHandle.IsClosed);
+    }
+    finally
+    {
+      listener.Stop();
+    }
   }
 }

@@ -143,7 +143,10 @@ namespace Solberix.Cloud.Server.Tools
                     }
                     catch (Exception)
                     {
-                        bStop = true;
+                        // port in use or a failed accept: the listener is started again on the next round
+                        try { client?.Stop(); } catch { }
+                        client = null;
+                        System.Threading.Thread.Sleep(100);
                     }
                 }
                 try
@@ -199,10 +202,14 @@ namespace Solberix.Cloud.Server.Tools
                         sync.Send(new SendOrPostCallback(onReadSocketData), srw);
                     }
 
-                    if (terminate.WaitOne(1))
+                    if (readamount == 0 || terminate.WaitOne(1))
                     {
                         srw.Close();
                     }
+                }
+                else
+                {
+                    srw.Close();
                 }
             }
 

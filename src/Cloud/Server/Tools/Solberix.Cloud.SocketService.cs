@@ -300,7 +300,7 @@ namespace Solberix.Cloud.Server.Tools
                 }
 
                 //Now, create UDP connection to broadcast our message
-                UdpClient client = new UdpClient();
+                using UdpClient client = new UdpClient();
 
                 //This is for WOL Port 9 standard
                 client.Connect(IPAddress.Parse(ip), 9);
@@ -334,6 +334,7 @@ namespace Solberix.Cloud.Server.Tools
             catch (Exception ex)
             {
                 LogAlways("[ERROR] WakeUp: " + ex.Message + "  " + ip + "  " + macAddress);
+                throw;
             }
         }
 
@@ -356,10 +357,21 @@ namespace Solberix.Cloud.Server.Tools
                 process.StartInfo.UseShellExecute = useShell;
                 process.Start();
 
+                if (useShell == false)
+                {
+                    // the redirected output is read, so the program cannot block on a full pipe
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                }
+                process.Exited += (sender, e) => process.Dispose();
+                process.EnableRaisingEvents = true;
+
             }
             catch (Exception ex)
             {
                 LogAlways("[ERROR] Execute: " + ex.Message + "  " + executable + "  " + arguments);
+                process.Dispose();
+                throw;
             }
         }
      

@@ -223,11 +223,11 @@ namespace Solberix.Cloud.Server.Tools
            {
                try
                {
-                   Process process = new Process();
+                   using Process process = new Process();
                    Log("The " + ServiceDisplayName + " service shall be installed here: " + Environment.GetCommandLineArgs()[0], false, 10011);
                    string fileName = Process.GetCurrentProcess().MainModule.FileName;
-                   process.StartInfo.Arguments = "create \"" + ServiceInstallName + "\" start= auto " + "binPath= \"" + 
-                       fileName + "\" DisplayName= \"" + ServiceDisplayName + "\"";
+                   process.StartInfo.Arguments = "create \"" + ServiceInstallName + "\" start= auto " + "binPath= \"\\\"" + 
+                       fileName + "\\\"\" DisplayName= \"" + ServiceDisplayName + "\"";
                    process.StartInfo.FileName = "sc.exe";
                    process.StartInfo.CreateNoWindow = true;
                    process.StartInfo.RedirectStandardError = true;
@@ -258,8 +258,8 @@ namespace Solberix.Cloud.Server.Tools
            {
                try
                {
-                   Process process = new Process();
-                   Log("The " + ServiceDisplayName + " service is started", true, 50011);
+                   using Process process = new Process();
+                   Log("The " + ServiceDisplayName + " service is started", false, 10011);
                    string fileName = Process.GetCurrentProcess().MainModule.FileName;
                    process.StartInfo.Arguments = "start \"" + ServiceInstallName;
                    process.StartInfo.FileName = "sc.exe";
@@ -295,7 +295,7 @@ namespace Solberix.Cloud.Server.Tools
            {
                try
                {
-                   RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceInstallName, true);
+                   using RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + ServiceInstallName, true);
                    regKey.SetValue("Description", ServiceDescription);
                    if (!install)
                    {
@@ -316,7 +316,7 @@ namespace Solberix.Cloud.Server.Tools
            {
                try
                {
-                   Process process = new Process();
+                   using Process process = new Process();
                    process.StartInfo.Arguments = "delete \"" + ServiceInstallName + "\"";
                    process.StartInfo.FileName = "sc.exe";
                    process.StartInfo.CreateNoWindow = true;
@@ -471,7 +471,12 @@ namespace Solberix.Cloud.Server.Tools
                 }
                 catch (Exception ex)
                 {
+                    running = false;
                     Log("Exception in Thread initialising: " + ex.Message, true, 50102);
+                }
+                if (!running)
+                {
+                    this.singleThreadExecutionEnforcement.ReleaseMutex();
                 }
             }
 

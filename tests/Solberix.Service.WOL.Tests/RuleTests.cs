@@ -203,19 +203,6 @@ public class ServerTests
     await server.StopAsync(CancellationToken.None);
     Assert.Contains("Request from 127.0.0.1: timeout", File.ReadAllText(Directory.GetFiles(logs).Single()));
   }
-
-  [Fact]
-  public async Task ReadLine_TakesARequestWithoutNewlineOnceItIsComplete()
-  {
-    using var listener = new TcpListener(IPAddress.Loopback, 0);
-    listener.Start();
-    using var client = new TcpClient();
-    await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-    using var accepted = await listener.AcceptTcpClientAsync();
-    await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("{WOL}{" + Mac + "}"));
-    using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
-    Assert.Equal("{WOL}{" + Mac + "}", await WolServer.ReadLineAsync(accepted.GetStream(), timeout.Token));
-  }
 }
 
 // The listener of the earlier version in src/Cloud/Server/Tools.

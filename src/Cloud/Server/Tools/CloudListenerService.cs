@@ -113,19 +113,19 @@ namespace Solberix.Cloud.Server.Tools
             protected void procAcceptThread(Object port)
             {
                 Boolean bStop = false;
-                TcpListener client = null;
+                TcpListener listener = null;
 
                 while (!bStop && !terminate.WaitOne(1))
                 {
                     try
                     {
-                        if (client == null)
+                        if (listener == null)
                         {
-                            client = new TcpListener(IPAddress.Any, (int)port);
-                            client.Start();
+                            listener = new TcpListener(IPAddress.Any, (int)port);
+                            listener.Start();
                         }
 
-                        if (!client.Pending())
+                        if (!listener.Pending())
                         {
                             System.Threading.Thread.Sleep(100);
                             continue;
@@ -133,28 +133,28 @@ namespace Solberix.Cloud.Server.Tools
                         else
                         {
                             //accept the new tcpconnection
-                            Socket a = client.AcceptSocket();
+                            Socket socket = listener.AcceptSocket();
 
                             //to avoid thread handling issues and perhaps operator interfacing
                             //give the new socket connection to the managed main/gui thread
-                            sync.Post(new SendOrPostCallback(onAcceptedSocket), a);
+                            sync.Post(new SendOrPostCallback(onAcceptedSocket), socket);
                         }
 
                     }
                     catch (Exception)
                     {
                         // port in use or a failed accept: the listener is started again on the next round
-                        try { client?.Stop(); } catch { }
-                        client = null;
+                        try { listener?.Stop(); } catch { }
+                        listener = null;
                         System.Threading.Thread.Sleep(100);
                     }
                 }
                 try
                 {
-                    if (client != null)
+                    if (listener != null)
                     {
                         // stop server
-                        client.Stop();
+                        listener.Stop();
                     }
                 }
                 catch { }

@@ -161,7 +161,7 @@ namespace Solberix.Cloud.Server.Tools
                 // get debug property
                 XmlNodeList nodes;
                 nodes = doc.GetElementsByTagName("wollog");
-                debug = (nodes[0].InnerText == "1" ? true : false);
+                debug = nodes[0].InnerText == "1";
 
                 // read port that should be listened
                 nodes = doc.GetElementsByTagName("wolservice");
@@ -381,7 +381,7 @@ namespace Solberix.Cloud.Server.Tools
         /// <param name="text"></param>
         /// <param name="key"></param>
         /// <returns></returns>
-        private string D(string text, byte[] key)
+        private string Decrypt(string text, byte[] key)
         {
             try
             {
@@ -393,7 +393,7 @@ namespace Solberix.Cloud.Server.Tools
                 des.Padding = PaddingMode.ISO10126;
                 des.Mode = System.Security.Cryptography.CipherMode.CBC;
 
-                arrEncText = arrEncText = System.Convert.FromBase64String(text);
+                arrEncText = System.Convert.FromBase64String(text);
 
                 System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
@@ -417,9 +417,8 @@ namespace Solberix.Cloud.Server.Tools
         /// <param name="strText"></param>
         /// <param name="key"></param>
         /// <returns></returns>
-        private string E(string strText, byte[] key)
+        private string Encrypt(string strText, byte[] key)
         {
-            string strKey = System.Convert.ToBase64String(key);
             try
             {
                 DESCryptoServiceProvider des = new DESCryptoServiceProvider();

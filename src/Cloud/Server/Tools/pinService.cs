@@ -9,7 +9,7 @@ using System.IO;
 namespace Solberix.Cloud.Server.Tools
 {
     /// <summary>
-    /// A user defined pinService based on the .NET pinService interface
+    /// A user defined service based on the .NET System.ServiceProcess.ServiceBase class
     /// In order to implement this pinService class, you should do the following:
     ///     • you have to override the following methods System.ServiceProcess.ServiceBase class
     ///         • pinService.ServiceInstallName and pinService.ServiceDisplayName 
@@ -72,13 +72,8 @@ namespace Solberix.Cloud.Server.Tools
             }
             set
             {
-                Boolean lockTaken = false;
-                Object lockObject = null;
-                
-                try
+                lock (this.serviceDelayMillisecondsLock)
                 {
-                    Monitor.Enter(lockObject = this.serviceDelayMillisecondsLock, ref lockTaken);
-
                     try
                     {
                         if (value < 1)
@@ -92,13 +87,6 @@ namespace Solberix.Cloud.Server.Tools
                     }
                     catch
                     {
-                    }
-                }
-                finally
-                {
-                    if (lockTaken)
-                    {
-                        Monitor.Exit(lockObject);
                     }
                 }
             }

@@ -7,7 +7,7 @@ using Solberix.WolService;
 if (args.Length > 0 && args[0] != "--port")
   try
   {
-    return Solberix.WolService.Commands.Run(args);
+    return Commands.Run(args);
   }
   catch (FormatException e)
   {
@@ -35,7 +35,7 @@ if (portIndex >= 0 && portIndex + 1 < args.Length)
 // Args are emptied so the host does not read the command line as configuration; the content root
 // is the exe folder because a service starts in the system directory.
 var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = [], ContentRootPath = AppContext.BaseDirectory });
-builder.Services.AddWindowsService(o => o.ServiceName = "WOLService");
+builder.Services.AddWindowsService(o => o.ServiceName = Commands.ServiceName);
 builder.Services.AddSingleton(config);
 builder.Services.AddSingleton(log);
 builder.Services.AddSingleton<WolSender>();

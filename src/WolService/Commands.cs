@@ -111,7 +111,7 @@ static class Commands
       WolConfig.Set(settings, null);
 
     var config = WolConfig.Load();
-    Console.WriteLine(WolConfig.FilePath + ": " + config?.ToString());
+    Console.WriteLine(WolConfig.FilePath + ": " + config);
 
     // The old service is stopped and deleted before it is recreated; the wait allows up to 20 ×
     // 250 ms = 5 s for STOP_PENDING to finish.
@@ -129,7 +129,7 @@ static class Commands
     if (result != 0)
       return 1;
 
-    Sc($"description {ServiceName} \"Weckt PCs per Wake-on-LAN im Auftrag von solberix Remote (TCP-Port {config!.Port}, Einstellungen in wol_config.xml).\"");
+    Sc($"description {ServiceName} \"Weckt PCs per Wake-on-LAN im Auftrag von solberix Remote (TCP-Port {config.Port}, Einstellungen in wol_config.xml).\"");
     // Restarts after 5 s for the first two failures and after 60 s for later ones; the failure
     // count resets after 86400 s, one day.
     Sc($"failure {ServiceName} reset= 86400 actions= restart/5000/restart/5000/restart/60000");
@@ -233,7 +233,7 @@ static class Commands
       return 2;
     }
     var host = args[0];
-    var port = 8091;
+    var port = WolConfig.DefaultPort;
     var colon = host.LastIndexOf(':');
     // A port suffix is taken only when there is exactly one colon, so an IPv6 host is not split.
     if (colon > 0 && host.IndexOf(':') == colon)
@@ -283,6 +283,6 @@ static class Commands
     var answer = Encoding.ASCII.GetString(received.ToArray()).Split('\n')[0].Trim();
     Console.WriteLine($"{host}:{port}  gesendet: {request}  Antwort: '{answer}'  ({stopwatch.ElapsedMilliseconds} ms)");
     // The exit code is 0 only when the first reply line is exactly "OK".
-    return answer == "OK" ? 0 : 1;
+    return answer == WolProtocol.Ok ? 0 : 1;
   }
 }

@@ -18,7 +18,7 @@ namespace Solberix.WolService;
 /// <item><description><c>&lt;wolpacket&gt;</c> where the tool sends the magic packet:
 /// <c>port</c> (9 by default), <c>broadcasts</c> (extra broadcast addresses,
 /// separated with commas or spaces; by default from the local networks)</description></item>
-/// <item><description><c>&lt;wolexe&gt;</c> the program which is started in action mode:
+/// <item><description><c>&lt;wolexe&gt;</c> the program which is started instead of sending the packet:
 /// <c>path</c>, <c>params</c> (parameters when an IPv4 is known:
 /// {MAC} = MAC address, {IP} = IPv4 address; otherwise just {MAC}),
 /// default "{MAC} /d {IP}"</description></item>
@@ -58,7 +58,7 @@ internal sealed class WolConfig
     /// <summary>Extra broadcast addresses where the magic packet is sent.</summary>
     public List<IPAddress> Broadcasts { get; set; } = [];
 
-    /// <summary>Program path. Empty prints a test string to the log.</summary>
+    /// <summary>Program path. Empty sends the magic packet by UDP.</summary>
     public string CommandPath { get; set; } = "";
 
     /// <summary>Program parameters, {MAC} and {IP} are replaced.</summary>

@@ -192,8 +192,8 @@ internal static partial class WolProtocol
             if (containing.Count == 0)
             {
                 // The best guess for the containing network
-                var lower24 = ip.GetAddressBytes();
-                Add(new IPAddress([lower24[0], lower24[1], lower24[2], 255]), null);
+                var bytes = ip.GetAddressBytes();
+                Add(new IPAddress([bytes[0], bytes[1], bytes[2], 255]), null);
                 Add(ip, null);
             }
         }

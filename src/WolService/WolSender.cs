@@ -141,7 +141,7 @@ internal sealed class WolSender
 
   private static void SendUdpPacket(WolProtocol.Target target, byte[] packet, int port)
   {
-    using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp);
+    using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
     socket.EnableBroadcast = true;
     // binding to the interface makes sure to send out over the right network
     if (target.From != null)

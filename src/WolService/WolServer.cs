@@ -6,14 +6,14 @@ using Microsoft.Extensions.Hosting;
 namespace Solberix.WolService;
 
 // Accepts the WOL requests.
-// The protocol is one TCP connection with one json request per line and one
-// answer per line:
-//   REQUEST {"WOL_REQUEST_PROTOCOL":[1,0],"mac":"00:11:22:33:44:55","ip":"192.168.1.20"}
+// The protocol is one TCP connection with one request line and one answer
+// line:
+//   REQUEST {WOL}{192.168.1.20}{00:11:22:33:44:55} or {WOL}{00:11:22:33:44:55}
 //   ANSWER  OK | ERROR <message>
 internal sealed class WolServer : BackgroundService
 {
   private const int MaxClients = 32;
-  private const int MaxRequestBytes = 512;
+  private const int MaxRequestBytes = WolProtocol.MaxLine;
   // as timeout for the request as for a connection to stay open idle
   public static TimeSpan ClientTimeout = TimeSpan.FromSeconds(5);
 
@@ -124,8 +124,7 @@ internal sealed class WolServer : BackgroundService
         await AnswerAsync(stream, "ERROR invalid request", timeout.Token);
         return;
       }
-      string? error;
-      var request = WolProtocol.Parse(line, out error);
+      var request = WolProtocol.Parse(line, out var error);
       if (request == null)
       {
         _log.Warning("Request from " + from + " '" + Shorten(line) + "': " + error);
@@ -144,7 +143,7 @@ internal sealed class WolServer : BackgroundService
         return;
       }
       _log.Info("Wake " + request.Mac + " (" + (request.Ip?.ToString() ?? "no IP") + ") for " + from + ": " + result);
-      await AnswerAsync(stream, "OK", timeout.Token);
+      await AnswerAsync(stream, WolProtocol.Ok, timeout.Token);
     }
     catch (OperationCanceledException) when (!stop.IsCancellationRequested)
     {
@@ -190,8 +189,7 @@ internal sealed class WolServer : BackgroundService
       }
       // already complete? Not waiting for a final newline.
       var candidate = Encoding.ASCII.GetString(data.ToArray()).Trim();
-      string? ignored;
-      if (WolProtocol.Parse(candidate, out ignored) != null &&
+      if (WolProtocol.Parse(candidate, out _) != null &&
           candidate.Count(c => c == '}') >= 2)
         return candidate;
     }
